@@ -1,0 +1,6 @@
+namespace ElviLor.Unity.Updater
+{
+    public class OSSettingsManager
+    {
+    }
+}
