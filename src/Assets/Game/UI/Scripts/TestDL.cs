@@ -11,7 +11,7 @@ public class TestDL : MonoBehaviour
 
     IEnumerator DL()
     {
-        var req = UnityWebRequest.Post("view-source:http://patch.updates.example/fg_getmanifest.php", "name=ElviLorUpdater&mode=live&idhash=YOUR_ID_HASH&user=sampleuser&cookie=YOUR_COOKIE&debug=1");
+        var req = UnityWebRequest.Post("http://patch.updates.example/fg_getmanifest.php", "name=ElviLorUpdater&mode=live&idhash=YOUR_ID_HASH&user=sampleuser&cookie=YOUR_COOKIE&debug=1");
         yield return req.SendWebRequest();
         Debug.Log("DATA: " + req.downloadHandler.data);
 

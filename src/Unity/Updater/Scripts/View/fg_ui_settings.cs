@@ -7,6 +7,7 @@ using System.Linq.Expressions;
 using System.Threading;
 using ElviLor.Unity.Updater.Control;
 using ElviLor.Unity.Updater.Data;
+using ElviLor.Patch.Data;
 using FG;
 using SimpleFileBrowser;
 using UnityEngine;

@@ -329,7 +329,7 @@ public class fg_ui_tutorial : MonoBehaviour
     {
         string path = input_dataDirectory.text;
         string actualpath = fg_settings.Instance.appPath;
-        bool wasSuccess = !actualpath.Contains(path);
+        bool wasSuccess = !path.Contains(actualpath);
 
         fixDirectoryLocationError.gameObject.SetActive(!wasSuccess);
         btn_page1_checkFolder.gameObject.SetActive(!wasSuccess);

@@ -11,7 +11,10 @@ namespace ElviLor.Unity.Updater
 			XElement xdoc = XElement.Parse(xml);
 
 			Dictionary<string, object> d = new Dictionary<string, object>();
-
+			foreach (XElement e in xdoc.Elements())
+			{
+				d[e.Name.LocalName] = e.HasElements ? ParseXML(e.ToString()) : (object)e.Value;
+			}
 
 			return d;
 		}

@@ -443,7 +443,7 @@ namespace ElviLor.Unity.Updater.View
 			Application.OpenURL("https://www.vtt-updater.example/forums/register.php");
 		}
 
-		public void ShowModal(string title, string message, string buttonText, System.Action callback)
+		public void ShowModal(string title, string message, string buttonText, System.Action callback = null)
 		{
 			modalPopup.ShowModal(title, message, buttonText, callback);			
 		}

@@ -34,7 +34,7 @@ namespace ElviLor.Unity.Updater.View
 
 			fg_updater.Instance.GetCookie(user, hash, (response, error) =>
 			{
-				string cookieResult = GetCookieFromResponse(response);
+				string cookieResult = Utils.GetCookieFromResponse(response);
 				if(string.IsNullOrEmpty(cookieResult))
 				{
 					SetCredentialFeedback("Invalid username or password!", Color.red);
@@ -87,23 +87,6 @@ namespace ElviLor.Unity.Updater.View
 			input_username.text = "";
 			input_password.text = "";
 			CheckLoginButton();
-		}
-
-		string GetCookieFromResponse(string response)
-		{
-			if(string.IsNullOrEmpty(response))
-			{
-				return "";
-			}
-			if(response.Contains("<success />") && response.Contains("<cookiehash>"))
-			{
-				int index_start = response.IndexOf("<cookiehash>") + "<cookiehash>".Length;
-				int index_end = response.IndexOf("</cookiehash>");
-
-				return response.Substring(index_start, index_end - index_start);
-			}
-
-			return "";
 		}
 
 		void OnEnable()
