@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
-using System.Text.RegularExpressions;
 using ElviLor.Unity.Updater;
 using ElviLor.Unity.Updater.Data;
 using UnityEngine;
