@@ -53,6 +53,7 @@ namespace ElviLorUpdater.Tests
             {
                 Assert.Equal(EncryptionAlgorithm.PkzipWeak, vault["modules/SampleModule/db.xml"].Encryption);
                 Assert.NotNull(vault["rulesets/SampleRuleset/base.xml"]);
+                Assert.Equal(EncryptionAlgorithm.PkzipWeak, vault["portraits/sample.txt"].Encryption);
             }
             Assert.Contains("4 products updated", Output);
         }
@@ -61,6 +62,7 @@ namespace ElviLorUpdater.Tests
         public void UpdateRemovesVaultPackagesThatAreNoLongerListed()
         {
             Scene scene = StartAndUpdate("ABCD-EFGH");
+            Assert.True(File.Exists(Path.Combine(DataPath, "extensions", "SampleExtension.txt")));
             string config = Path.Combine(ServerData, "server.json");
             File.WriteAllText(config, File.ReadAllText(config).Replace("\"SampleExtension\", \"type\": \"WORKSHOP\"", "\"SampleExtension\", \"type\": \"RETIRED\""));
             ClearOutput();
@@ -69,6 +71,7 @@ namespace ElviLorUpdater.Tests
             RunUntilOutput("products checked");
 
             Assert.False(File.Exists(Path.Combine(DataPath, "vault", "SampleExtension.dat")));
+            Assert.False(File.Exists(Path.Combine(DataPath, "extensions", "SampleExtension.txt")));
             Assert.True(File.Exists(Path.Combine(DataPath, "vault", "ElviLorCoreData.dat")));
         }
 

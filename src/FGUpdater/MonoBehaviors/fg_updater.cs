@@ -1031,7 +1031,7 @@ namespace ElviLor.Unity.Updater.Control
 
                         try
                         {
-                            fg_product_manifest man = JsonUtility.FromJson<fg_product_manifest>(FileManager.GetStringFromStream(dataPackageJson));
+                            fg_product_manifest man = JsonUtility.FromJson<fg_product_manifest>(FileManager.GetStringFromStream(dataPackageJson).Trim(new char[] { '\uFEFF', '\u200B' }));
                             if (man != null)
                             {
                                 if (man.files != null && man.files.files != null)
@@ -1040,7 +1040,7 @@ namespace ElviLor.Unity.Updater.Control
                                     {
                                         if (!string.IsNullOrEmpty(file.name))
                                         {
-                                            extraFiles[fg_settings.Instance.dataPath + file.name] = true;
+                                            extraFiles[System.IO.Path.Combine(fg_settings.Instance.dataPath, file.name)] = true;
                                         }
                                     }
                                 }

@@ -557,7 +557,8 @@ namespace ElviLor.Unity.Updater
                     {
                         if (e.UncompressedSize > 0)
                         {
-                            using (MemoryStream ms = new MemoryStream())
+                            MemoryStream ms = new MemoryStream();
+                            fileStreams.Add(ms);
                             {
                                 try
                                 {
