@@ -557,8 +557,7 @@ namespace ElviLor.Unity.Updater
                     {
                         if (e.UncompressedSize > 0)
                         {
-                            MemoryStream ms = new MemoryStream();
-                            fileStreams.Add(ms);
+                            using (MemoryStream ms = new MemoryStream())
                             {
                                 try
                                 {
@@ -610,7 +609,10 @@ namespace ElviLor.Unity.Updater
                 UnityEngine.Debug.Log($"product.IsVault && FileManager.IsVaultFilePath(file.name) == true");
                 if (!product.TempVaultFiles.ContainsKey(file.name))
                 {
-                    if (SaveStreamToFile(ms, file.name, zf, fileStreams, product.name))
+                    MemoryStream vaultStream = new MemoryStream(ms.ToArray());
+                    fileStreams.Add(vaultStream);
+
+                    if (SaveStreamToFile(vaultStream, file.name, zf, fileStreams, product.name))
                     {
                         product.TempVaultFiles[file.name] = true;
                     }
