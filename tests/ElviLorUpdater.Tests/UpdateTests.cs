@@ -61,8 +61,12 @@ namespace ElviLorUpdater.Tests
         [Fact]
         public void UpdateRemovesVaultPackagesThatAreNoLongerListed()
         {
+            fg_settings.Instance.DataChannel = "Test";
             Scene scene = StartAndUpdate("ABCD-EFGH");
-            Assert.True(File.Exists(Path.Combine(DataPath, "extensions", "SampleExtension.txt")));
+            string channelPath = Path.Combine(DataPath, "channels", "Test");
+            Assert.True(File.Exists(Path.Combine(channelPath, "extensions", "SampleExtension.txt")));
+            Directory.CreateDirectory(Path.Combine(DataPath, "extensions"));
+            File.WriteAllText(Path.Combine(DataPath, "extensions", "SampleExtension.txt"), "Live");
             string config = Path.Combine(ServerData, "server.json");
             File.WriteAllText(config, File.ReadAllText(config).Replace("\"SampleExtension\", \"type\": \"WORKSHOP\"", "\"SampleExtension\", \"type\": \"RETIRED\""));
             ClearOutput();
@@ -70,9 +74,10 @@ namespace ElviLorUpdater.Tests
             scene.updater.UpdateFromWeb();
             RunUntilOutput("products checked");
 
-            Assert.False(File.Exists(Path.Combine(DataPath, "vault", "SampleExtension.dat")));
-            Assert.False(File.Exists(Path.Combine(DataPath, "extensions", "SampleExtension.txt")));
-            Assert.True(File.Exists(Path.Combine(DataPath, "vault", "ElviLorCoreData.dat")));
+            Assert.False(File.Exists(Path.Combine(channelPath, "vault", "SampleExtension.dat")));
+            Assert.False(File.Exists(Path.Combine(channelPath, "extensions", "SampleExtension.txt")));
+            Assert.True(File.Exists(Path.Combine(DataPath, "extensions", "SampleExtension.txt")));
+            Assert.True(File.Exists(Path.Combine(channelPath, "vault", "ElviLorCoreData.dat")));
         }
 
         [Fact]

@@ -1040,7 +1040,7 @@ namespace ElviLor.Unity.Updater.Control
                                     {
                                         if (!string.IsNullOrEmpty(file.name))
                                         {
-                                            extraFiles[System.IO.Path.Combine(fg_settings.Instance.dataPath, file.name)] = true;
+                                            extraFiles[System.IO.Path.Combine(fg_settings.Instance.DataChannelPath, file.name)] = true;
                                         }
                                     }
                                 }
