@@ -88,6 +88,14 @@ namespace ElviLorUpdater.Tests
             fg_log.AddMessage("hidden line", false);
             Assert.Contains("shown line", scene.log.logView.text);
             Assert.DoesNotContain("hidden line", scene.log.logView.text);
+            fg_log.AddError("Test", "shown error");
+            fg_log.AddException("shown exception", new Exception());
+            Assert.Contains("shown error", scene.log.logView.text);
+            Assert.Contains("shown exception", scene.log.logView.text);
+            Player.RunFrame();
+            scene.log.scrollRect.verticalNormalizedPosition = 0.5f;
+            scene.log.scrollRect.onValueChanged.Invoke(new Vector2 { y = 0.5f });
+            Assert.Equal(0f, scene.log.scrollRect.verticalNormalizedPosition);
 
             SaveSettings();
             scene.ui.ClickUpdate();

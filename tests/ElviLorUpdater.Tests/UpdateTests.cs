@@ -216,6 +216,22 @@ namespace ElviLorUpdater.Tests
         }
 
         [Fact]
+        public void SelfUpdateThatCannotBeUnzippedGoesOnWithTheCurrentUpdater()
+        {
+            AddUpdaterPackage();
+            StartServer();
+            SaveSettings();
+            Scene scene = StartScene();
+            Directory.CreateDirectory(Path.Combine(AppPath, "ElviLorUpdater_NEW", "ElviLorUpdater.exe"));
+
+            scene.ui.ClickUpdate();
+            RunUntil(() => Player.QuitRequested);
+
+            Assert.Contains("Could not unzip updater!", Output);
+            Assert.Contains("products checked", Output);
+        }
+
+        [Fact]
         public void StartAfterASelfUpdateResumesTheUpdateWithoutTheUpdater()
         {
             AddUpdaterPackage();

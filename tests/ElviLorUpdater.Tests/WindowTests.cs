@@ -79,20 +79,23 @@ namespace ElviLorUpdater.Tests
         [Fact]
         public void CredentialsDialogLogsInAndHandsTheUserToTheSettings()
         {
+            string user = "sample user&co";
+            string config = Path.Combine(ServerData, "server.json");
+            File.WriteAllText(config, File.ReadAllText(config).Replace(User, user));
             StartServer();
             SaveSettings("");
             Scene scene = OpenSettings();
             scene.settings.ManageCredentials();
             Assert.True(scene.credentials.okButton.gameObject.activeSelf);
 
-            scene.credentials.input_username.text = User;
+            scene.credentials.input_username.text = user;
             scene.credentials.input_password.text = Password;
             Assert.True(scene.credentials.loginButton.gameObject.activeSelf);
             scene.credentials.ClickLogin();
             RunUntil(() => !scene.credentials.gameObject.activeSelf);
 
-            Assert.Equal(User, scene.settings.input_purchasesLogin.text);
-            Assert.Equal(Cookie, fg_settings.TempSettings.passwordHash);
+            Assert.Equal(user, scene.settings.input_purchasesLogin.text);
+            Assert.Equal(ElviLor.Unity.Updater.Utils.StringToMD5HashHex(user + ":" + ElviLor.Unity.Updater.Utils.StringToMD5HashHex(Password)), fg_settings.TempSettings.passwordHash);
         }
 
         [Fact]
@@ -139,6 +142,24 @@ namespace ElviLorUpdater.Tests
         }
 
         [Fact]
+        public void SettingsAreSavedWhenCopyingLiveIntoANewChannelFails()
+        {
+            StartServer();
+            SaveSettings();
+            File.WriteAllText(Path.Combine(DataPath, "channels", "Test"), "");
+            Scene scene = OpenSettings();
+            RunUntil(() => scene.settings.dropdown_shortcut.options.Count == 2);
+
+            scene.settings.dropdown_shortcut.value = 1;
+            scene.settings.Save();
+            RunUntil(() => !scene.settings.gameObject.activeSelf);
+
+            Assert.False(scene.settings.waitModal.activeSelf);
+            fg_settings.Instance.LoadFromDisk();
+            Assert.Equal("Test", fg_settings.Instance.DataChannel);
+        }
+
+        [Fact]
         public void SettingsCancelDropsTheEdits()
         {
             SaveSettings();
@@ -166,6 +187,10 @@ namespace ElviLorUpdater.Tests
             Console.SetIn(new StringReader(""));
             scene.settings.BrowseFolderApp();
             Assert.Equal(AppPath, fg_settings.TempSettings.appPath);
+
+            Console.SetIn(new StringReader(AppPath + "Data\n"));
+            scene.settings.BrowseFolderData();
+            Assert.True(scene.settings.saveButton.interactable);
         }
 
         [Fact]

@@ -109,7 +109,7 @@ namespace ElviLor.Unity.Updater
                             {
                                 url += "&";
                             }
-                            url += key + "=" + item.formData[key];
+                            url += UnityWebRequest.EscapeURL(key) + "=" + UnityWebRequest.EscapeURL(item.formData[key]);
 
                             i++;
                         }
@@ -212,6 +212,7 @@ namespace ElviLor.Unity.Updater
                     }
                     else
                     {
+                        failedAuthAttempts = 0;
                         if(item.isFile)
                         {
                             fg_log.AddMessage(count + ":  Response received: " + request.downloadedBytes, false);

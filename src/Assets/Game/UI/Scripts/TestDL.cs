@@ -13,7 +13,7 @@ public class TestDL : MonoBehaviour
     {
         var req = UnityWebRequest.Post("http://patch.updates.example/fg_getmanifest.php", "name=ElviLorUpdater&mode=live&idhash=YOUR_ID_HASH&user=sampleuser&cookie=YOUR_COOKIE&debug=1");
         yield return req.SendWebRequest();
-        Debug.Log("DATA: " + req.downloadHandler.data);
+        Debug.Log("DATA: " + req.downloadHandler.text);
 
     }
 }

@@ -194,7 +194,9 @@ namespace ElviLor.Unity.Updater
                 }
 
                 List<MemoryStream> fileStreams = new List<MemoryStream>();
-                if (!FileManager.SaveStreamToFile(str, sFile, zf, fileStreams, sProduct))
+                MemoryStream vaultStream = new MemoryStream(ReadStreamToEnd(str));
+                fileStreams.Add(vaultStream);
+                if (!FileManager.SaveStreamToFile(vaultStream, sFile, zf, fileStreams, sProduct))
                 {
                     StringBuilder sb1 = new StringBuilder();
                     sb1.Append("Unable to save file (").Append(sFile).Append(") in product (").Append(sProduct).Append(") to content vault.");
@@ -439,7 +441,7 @@ namespace ElviLor.Unity.Updater
                 if (zip != null)
                 {
                     zip.Password = s_sVaultKey;
-                    zip.AddEntry(sFile, s);
+                    zip.UpdateEntry(sFile, s);
                     zip.Save();
                     zip.Dispose();
                 }
@@ -633,7 +635,7 @@ namespace ElviLor.Unity.Updater
                 UnityEngine.Debug.Log($"product.IsVault && FileManager.IsVaultFilePath(file.name) == false");
                 string sFile = System.IO.Path.Combine(product.GetDirectory(), file.name);
 
-                if (SaveStreamToFile(ms, sFile, zf, fileStreams))
+                if (Utils.IsPathInFolder(Path.GetFullPath(sFile), Path.GetFullPath(product.GetDirectory())) && SaveStreamToFile(ms, sFile, zf, fileStreams))
                 {
                     fg_log.AddInstallEntry(sFile);
                 }
@@ -670,7 +672,11 @@ namespace ElviLor.Unity.Updater
                                     ms.Seek(0, SeekOrigin.Begin);
 
                                     List<MemoryStream> fileStreams = new List<MemoryStream>();
-                                    SaveStreamToFile(ms, Path.Combine(destFolder, e.FileName), null, fileStreams);
+                                    string sFile = Path.Combine(destFolder, e.FileName);
+                                    if (!Utils.IsPathInFolder(Path.GetFullPath(sFile), Path.GetFullPath(destFolder)) || !SaveStreamToFile(ms, sFile, null, fileStreams))
+                                    {
+                                        s_lastError = "Unable to save file (" + e.FileName + ")";
+                                    }
                                     foreach (MemoryStream stream in fileStreams)
                                     {
                                         stream.Dispose();
@@ -687,18 +693,20 @@ namespace ElviLor.Unity.Updater
                 }
                 else
                 {
-                    fg_log.AddError("UnzipToFolder", zipPath + " contains no data.", false);
+                    s_lastError = zipPath + " contains no data.";
+                    fg_log.AddError("UnzipToFolder", s_lastError, false);
                 }
             }
             catch (Exception e)
             {
-                e.ToString();
+                s_lastError = e.ToString();
+                fg_log.AddError("UnzipToFolder", s_lastError, false);
             }
 
             src.Dispose();
             src.Close();
             PerfTimer.Instance.StopTimer($"UnzipToFolder-{zipPath}");
-            return true;
+            return string.IsNullOrEmpty(s_lastError);
         }
 
         public static bool CreateInstallFolders()

@@ -110,16 +110,23 @@ namespace ElviLor.Unity.Updater.View
 
                     Thread t = new Thread(delegate ()
                     {
-                        Directory.CreateDirectory(fg_settings.TempSettings.DataChannelPath);
-                        foreach (string dir in Directory.GetDirectories(fg_settings.TempSettings.dataPath))
+                        try
                         {
-                            string dirName = Path.GetFileName(dir);
-                            //don't copy channels, will recursivly copy everything
-                            if (!dir.Contains("channels"))
+                            Directory.CreateDirectory(fg_settings.TempSettings.DataChannelPath);
+                            foreach (string dir in Directory.GetDirectories(fg_settings.TempSettings.dataPath))
                             {
-                                Directory.CreateDirectory(Path.Combine(fg_settings.TempSettings.DataChannelPath, dirName));
-                                FileManager.CloneDirectory(Path.Combine(fg_settings.TempSettings.dataPath, dirName), Path.Combine(fg_settings.TempSettings.DataChannelPath, dirName));
+                                string dirName = Path.GetFileName(dir);
+                                //don't copy channels, will recursivly copy everything
+                                if (!dir.Contains("channels"))
+                                {
+                                    Directory.CreateDirectory(Path.Combine(fg_settings.TempSettings.DataChannelPath, dirName));
+                                    FileManager.CloneDirectory(Path.Combine(fg_settings.TempSettings.dataPath, dirName), Path.Combine(fg_settings.TempSettings.DataChannelPath, dirName));
+                                }
                             }
+                        }
+                        catch (Exception e)
+                        {
+                            fg_log.AddException("CopyBuildChannelModal", e);
                         }
 
                         copyChannel = false;
@@ -214,7 +221,7 @@ namespace ElviLor.Unity.Updater.View
 			}
 			this.feedback_UserLogin.text = "Logging in.";
 			this.feedback_UserLogin.color = color_FeedbackNormal;
-			string username = Uri.EscapeUriString(this.input_purchasesLogin.text);
+			string username = this.input_purchasesLogin.text;
 			string passHash = Utils.StringToMD5HashHex(this.input_pass.text);
 			loginButton.enabled = false;
 			SettingsButtonActive(false);
@@ -491,8 +498,8 @@ namespace ElviLor.Unity.Updater.View
 		{
 			bool isSettingsValid = true;
 
-			if (fg_settings.TempSettings.dataPath.Contains(fg_settings.TempSettings.appPath) ||
-				fg_settings.TempSettings.appPath.Contains(fg_settings.TempSettings.dataPath))
+			if (Utils.IsPathInFolder(fg_settings.TempSettings.dataPath, fg_settings.TempSettings.appPath) ||
+				Utils.IsPathInFolder(fg_settings.TempSettings.appPath, fg_settings.TempSettings.dataPath))
 			{
 				isSettingsValid = false;
 				this.directoryNote.text = "Error: Data path and Application path should not be children of each other. Please change one to an alternate location.";

@@ -287,7 +287,7 @@ public class fg_ui_tutorial : MonoBehaviour
         feedback_UserLogin.color = color_FeedbackNormal;
         btn_page2_continue.interactable = false;
 
-        string userName = Uri.EscapeUriString(input_purchasesLogin.text);
+        string userName = input_purchasesLogin.text;
         string hashPass = Utils.StringToMD5HashHex(input_pass.text);
 
         loginButton.enabled = false;
@@ -329,7 +329,7 @@ public class fg_ui_tutorial : MonoBehaviour
     {
         string path = input_dataDirectory.text;
         string actualpath = fg_settings.Instance.appPath;
-        bool wasSuccess = !path.Contains(actualpath);
+        bool wasSuccess = !Utils.IsPathInFolder(path, actualpath);
 
         fixDirectoryLocationError.gameObject.SetActive(!wasSuccess);
         btn_page1_checkFolder.gameObject.SetActive(!wasSuccess);

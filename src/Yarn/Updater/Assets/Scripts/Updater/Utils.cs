@@ -76,7 +76,7 @@ namespace ElviLor.Unity.Updater
 				try
 				{
 					DirectorySecurity security = Directory.GetAccessControl(path);
-					security.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), FileSystemRights.FullControl,
+					security.AddAccessRule(new FileSystemAccessRule(WindowsIdentity.GetCurrent().User, FileSystemRights.FullControl,
 						InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.None, AccessControlType.Allow));
 					Directory.SetAccessControl(path, security);
 				}
@@ -92,6 +92,12 @@ namespace ElviLor.Unity.Updater
 		public static string FormatPath(string path)
 		{
 			return path.Replace('\\', Path.DirectorySeparatorChar).Replace('/', Path.DirectorySeparatorChar);
+		}
+
+		public static bool IsPathInFolder(string path, string folder)
+		{
+			string separator = Path.DirectorySeparatorChar.ToString();
+			return (FormatPath(path).TrimEnd(Path.DirectorySeparatorChar) + separator).StartsWith(FormatPath(folder).TrimEnd(Path.DirectorySeparatorChar) + separator, StringComparison.Ordinal);
 		}
 
 		public static void FixShortcuts()

@@ -60,7 +60,9 @@ namespace ElviLor.Unity.Updater
 		{
 			if (Instance)
 			{
-				Instance.logLines.Add("<color=#B09A2B>Exception: \n    -" + s + ": " + e + "</color>");
+				string exceptionLine = "<color=#B09A2B>Exception: \n    -" + s + ": " + e + "</color>";
+				Instance.logLines.Add(exceptionLine);
+				Instance.NotifyListeners_LogUpdated(exceptionLine);
 				Instance.exceptionLines.Add(s + ": " + e);
 				Debug.LogError("Exception: " + s + ": " + e);
 				AppendToLogFile("Exception: " + s + ": " + e);
@@ -89,7 +91,9 @@ namespace ElviLor.Unity.Updater
 			{
 				if(visible)
 				{
-					Instance.logLines.Add("<color=#B71818>Error: " + function + " - " + message + "</color>");
+					string errorLine = "<color=#B71818>Error: " + function + " - " + message + "</color>";
+					Instance.logLines.Add(errorLine);
+					Instance.NotifyListeners_LogUpdated(errorLine);
 					Instance.errorLines.Add(function + " - " + message);
 				}
 			}

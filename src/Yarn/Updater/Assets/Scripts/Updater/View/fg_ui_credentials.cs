@@ -29,7 +29,7 @@ namespace ElviLor.Unity.Updater.View
 		public void ClickLogin()
 		{
 			SetCredentialFeedback("Checking Credentials...", Color.black);
-			string user = Uri.EscapeUriString(input_username.text);
+			string user = input_username.text;
 			string hash = Utils.StringToMD5HashHex(input_password.text);
 
 			fg_updater.Instance.GetCookie(user, hash, (response, error) =>

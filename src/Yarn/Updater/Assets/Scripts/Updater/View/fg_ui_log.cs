@@ -38,6 +38,7 @@ namespace ElviLor.Unity.Updater.View
 
 		private void LateUpdate()
 		{
+			logUpdateThisFrame = false;
 		}
 
 		void ScrollUpdate(Vector2 scroll)
