@@ -328,8 +328,8 @@ public class fg_ui_tutorial : MonoBehaviour
     public void CheckDataFolder()
     {
         string path = input_dataDirectory.text;
-        string actualpath = fg_settings.Instance.appPath;
-        bool wasSuccess = !Utils.IsPathInFolder(path, actualpath);
+        string appPath = fg_settings.Instance.appPath;
+        bool wasSuccess = !Utils.IsPathInFolder(path, appPath);
 
         fixDirectoryLocationError.gameObject.SetActive(!wasSuccess);
         btn_page1_checkFolder.gameObject.SetActive(!wasSuccess);

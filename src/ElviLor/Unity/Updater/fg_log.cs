@@ -129,15 +129,15 @@ namespace ElviLor.Unity.Updater
 
 		public static void PrependSettingsInfo()
 		{
-			string l = "-----Settings-----" + Environment.NewLine
+			string settingsInfo = "-----Settings-----" + Environment.NewLine
 				+ "License: " + MaskSecret(fg_settings.Instance.licenseKey) + Environment.NewLine
 				+ "Username: " + fg_settings.Instance.username + Environment.NewLine
 				+ "App Path: " + fg_settings.Instance.appPath + Environment.NewLine
 				+ "Data Path: " + fg_settings.Instance.dataPath + Environment.NewLine
 				+ "Channel: " + fg_settings.Instance.DataChannel + Environment.NewLine + "-----------------" + Environment.NewLine;
 
-			Debug.Log(l);
-			PrependToLogFile(l);
+			Debug.Log(settingsInfo);
+			PrependToLogFile(settingsInfo);
 		}
 
 		static string MaskSecret(string secret)

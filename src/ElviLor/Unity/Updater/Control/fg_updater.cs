@@ -133,7 +133,7 @@ namespace ElviLor.Unity.Updater.Control
             formdata.Add("user", user);
             formdata.Add("pwhash", hash);
 
-            MonoSingleton<fg_downloader>.Instance.Download(getCookieScriptPath, formdata, (response, timeout) => cookieCallback((string)response, timeout));
+            MonoSingleton<fg_downloader>.Instance.Download(getCookieScriptPath, formdata, (response, error) => cookieCallback((string)response, error));
         }
 
         public void RequestCancel(System.Action cancelCallback)
@@ -710,15 +710,15 @@ namespace ElviLor.Unity.Updater.Control
                     MemoryStream ms = new MemoryStream((byte[])response);
                     string updaterDestination = System.IO.Path.Combine(product.GetDirectory(), "ElviLorUpdater.dat.new");
 
-                    var stuff = new List<MemoryStream>();
-                    FileManager.SaveStreamToFile(ms, updaterDestination, null, stuff, "");
+                    var streams = new List<MemoryStream>();
+                    FileManager.SaveStreamToFile(ms, updaterDestination, null, streams, "");
                     ms.Dispose();
                     ms.Close();
 
-                    foreach(var i in stuff)
+                    foreach(var stream in streams)
                     {
-                        i.Dispose();
-                        i.Close();
+                        stream.Dispose();
+                        stream.Close();
                     }
                     
                     onPackageDownloaded?.Invoke(product);
@@ -1015,7 +1015,7 @@ namespace ElviLor.Unity.Updater.Control
                 }
             }
 
-            Dictionary<string, bool> foldersToDelete = new Dictionary<string, bool>();
+            Dictionary<string, bool> filesToDelete = new Dictionary<string, bool>();
 
             foreach (var package in vaultPackages)
             {
@@ -1053,18 +1053,18 @@ namespace ElviLor.Unity.Updater.Control
                         dataPackageJson.Close();
                     }
 
-                    foldersToDelete[FileManager.GetVaultFileName(package)] = true;
+                    filesToDelete[FileManager.GetVaultFileName(package)] = true;
 
-                    foreach (var folder in extraFiles.Keys)
+                    foreach (var file in extraFiles.Keys)
                     {
-                        foldersToDelete[folder] = true;
+                        filesToDelete[file] = true;
                     }
                 }
             }
 
-            foreach (var folder in foldersToDelete.Keys)
+            foreach (var file in filesToDelete.Keys)
             {
-                FileManager.FileDeleteSafe(folder);
+                FileManager.FileDeleteSafe(file);
             }
         }
 
