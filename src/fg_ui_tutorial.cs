@@ -65,13 +65,11 @@ public class fg_ui_tutorial : MonoBehaviour
 
     private void Awake()
     {
-        onLicenseKeyValueChanged = new UnityAction<string>(CheckLicenseKey);
-        onLicenseKeyEndEdit = new UnityAction<string>(CheckLicenseKey);
+        onLicenseKeyValueChanged = CheckLicenseKey;
+        onLicenseKeyEndEdit = CheckLicenseKey;
         input_licenseKey.onValueChanged.AddListener(onLicenseKeyValueChanged);
         input_licenseKey.onEndEdit.AddListener(onLicenseKeyEndEdit);
     }
-
-    #region ElviLor.GameEngine.UnityUpdater.fg_ui_tutorial
 
     /// <summary>
     /// Shows the window, and starts the tutorial
@@ -103,10 +101,6 @@ public class fg_ui_tutorial : MonoBehaviour
         fg_updater.Instance.NotifyListeners_ClearCheck();
     }
 
-    #endregion
-
-    #region UI_Builder/Tutorial
-
     public void ResolvePaths()
     {
     }
@@ -127,7 +121,6 @@ public class fg_ui_tutorial : MonoBehaviour
     public bool CheckFolderAccess(string path)
     {
         string filePath = Path.Combine(path, "WriteTest.txt");
-        string dir = Path.GetDirectoryName(path);
         try
         {
             File.WriteAllText(filePath, "Test");
@@ -177,8 +170,6 @@ public class fg_ui_tutorial : MonoBehaviour
 
     }
 
-    #region Controller/Tutorial
-
     private void Start()
     {
         SetDefaultDataFolder();
@@ -186,7 +177,7 @@ public class fg_ui_tutorial : MonoBehaviour
 
     private void OnEnable()
     {
-        ShowPage(0x0);
+        ShowPage(0);
     }
 
     public void InputPassOnEndEdit()
@@ -436,14 +427,6 @@ public class fg_ui_tutorial : MonoBehaviour
         Application.OpenURL("https://wiki.vendor.example/wiki/spaces/FGU/pages/819212/Installing#FindingyourLicenseKey");
     }
 
-    #endregion
-
-    #endregion
-
-    #region Controller/MIN
-
-    #region Controller/Settings_Interface
-
     /// <summary>
     /// saves the settings and optionally creates a new temporary settings.
     /// </summary>
@@ -476,8 +459,4 @@ public class fg_ui_tutorial : MonoBehaviour
     {
         return Utils.CheckFolderPermissions(fg_settings.Instance.appPath);
     }
-
-    #endregion
-
-    #endregion
 }

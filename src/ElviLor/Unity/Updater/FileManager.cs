@@ -777,9 +777,6 @@ namespace ElviLor.Unity.Updater
         static bool SaveFileToTempVaultHelper(Stream str, string sFile, string sProduct, Ionic.Zip.ZipFile zf)
         {
             string sError = string.Empty;
-            string sTempFile = GetTempVaultFileName(sProduct);
-            File.Exists(sTempFile);
-
             if (zf != null)
             {
                 try

@@ -72,7 +72,7 @@ namespace ElviLor.Unity.Updater.Control
 
         public static bool IsInProgress()
         {
-            return MonoSingleton<fg_updater>.Instance?.phase != Phase.PP_NONE && MonoSingleton<fg_updater>.Instance?.phase != Phase.PP_DONE && MonoSingleton<fg_updater>.Instance?.phase != Phase.PP_ERROR;
+            return Instance?.phase != Phase.PP_NONE && Instance?.phase != Phase.PP_DONE && Instance?.phase != Phase.PP_ERROR;
         }
 
         private List<fg_interface_downloader> listeners = new List<fg_interface_downloader>();
@@ -113,9 +113,7 @@ namespace ElviLor.Unity.Updater.Control
             formData.Add("user", fg_settings.Instance.username);
             formData.Add("cookie", fg_settings.Instance.passwordHash);
 
-            string architecture = "";
-            architecture = "FGU_WIN";
-            formData.Add("architecture", architecture);
+            formData.Add("architecture", "FGU_WIN");
 
             if (fg_settings.Instance.debugMode)
             {
@@ -133,13 +131,13 @@ namespace ElviLor.Unity.Updater.Control
             formdata.Add("user", user);
             formdata.Add("pwhash", hash);
 
-            MonoSingleton<fg_downloader>.Instance.Download(getCookieScriptPath, formdata, (response, error) => cookieCallback((string)response, error));
+            fg_downloader.Instance.Download(getCookieScriptPath, formdata, (response, error) => cookieCallback((string)response, error));
         }
 
         public void RequestCancel(System.Action cancelCallback)
         {
-            MonoSingleton<fg_async_unzip>.Instance.Cancel();
-            MonoSingleton<fg_downloader>.Instance.Cancel();
+            fg_async_unzip.Instance.Cancel();
+            fg_downloader.Instance.Cancel();
             TimedCallbackHelper.Instance.Clear();
 
             this.cancelCallback = cancelCallback;
@@ -182,7 +180,7 @@ namespace ElviLor.Unity.Updater.Control
                 return;
             }
 
-            MonoSingleton<fg_downloader>.Instance.Reset();
+            fg_downloader.Instance.Reset();
             fg_log.ClearLog(!skipUpdater);
             fg_log.BeginLogSession(true);
             fg_log.AddMessage("Beginning Update", true);
@@ -220,7 +218,7 @@ namespace ElviLor.Unity.Updater.Control
             string getProductsScriptPath = FG_UPDATE_HOST_NEW + FG_SCRIPT_GETPRODUCTS;
 
             phase = Phase.PP_GETPRODUCTS;
-            MonoSingleton<fg_downloader>.Instance.Download(getProductsScriptPath, GetStandardFormData(), HandleProducts);
+            fg_downloader.Instance.Download(getProductsScriptPath, GetStandardFormData(), HandleProducts);
             fg_log.AddMessage("Getting products...", true);
         }
 
@@ -289,7 +287,7 @@ namespace ElviLor.Unity.Updater.Control
             var formData = GetStandardFormData();
 
             phase = Phase.PP_GETEXAMPLES;
-            MonoSingleton<fg_downloader>.Instance.Download(getExamplesScriptPath, formData, HandleExamples);
+            fg_downloader.Instance.Download(getExamplesScriptPath, formData, HandleExamples);
             fg_log.AddMessage("Getting examples...", true);
         }
 
@@ -334,7 +332,7 @@ namespace ElviLor.Unity.Updater.Control
             string getPurchasesScriptPath = FG_UPDATE_HOST_NEW + FG_SCRIPT_GETPURCHASES;
 
             phase = Phase.PP_GETPURCHASES;
-            MonoSingleton<fg_downloader>.Instance.Download(getPurchasesScriptPath, GetStandardFormData(), HandlePurchases);
+            fg_downloader.Instance.Download(getPurchasesScriptPath, GetStandardFormData(), HandlePurchases);
             fg_log.AddMessage("Getting purchases...", true);
         }
 
@@ -404,7 +402,7 @@ namespace ElviLor.Unity.Updater.Control
             string getWorkshopSubscriptionsScriptPath = FG_UPDATE_HOST_NEW + FG_SCRIPT_GET_WORKSHOP_SUBSCRIPTIONS;
 
             phase = Phase.PP_GET_WORKSHOP_SUBSCRIPTIONS;
-            MonoSingleton<fg_downloader>.Instance.Download(getWorkshopSubscriptionsScriptPath, GetStandardFormData(), HandleWorkshopSubscriptions);
+            fg_downloader.Instance.Download(getWorkshopSubscriptionsScriptPath, GetStandardFormData(), HandleWorkshopSubscriptions);
             fg_log.AddMessage("Getting Forge subscriptions...", true);
         }
 
@@ -524,7 +522,7 @@ namespace ElviLor.Unity.Updater.Control
             formData.Add("productid", product.id);
 
             phase = Phase.PP_GETPACKAGE;
-            MonoSingleton<fg_downloader>.Instance.Download(url, formData, HandlePackage);
+            fg_downloader.Instance.Download(url, formData, HandlePackage);
             fg_log.AddMessage($"Checking package {product.name} for updates", true);
         }
 
@@ -562,8 +560,6 @@ namespace ElviLor.Unity.Updater.Control
                 Stream manifestStream = FileManager.OpenFile("manifest.json", product.name);
                 if (manifestStream != null)
                 {
-                    string jsonString = string.Empty;
-
                     try
                     {
                         fg_product_manifest man = JsonUtility.FromJson<fg_product_manifest>(FileManager.GetStringFromStream(manifestStream).Trim(new char[] { '\uFEFF', '\u200B' }));
@@ -697,7 +693,7 @@ namespace ElviLor.Unity.Updater.Control
                 {
                     fg_log.AddMessage("    " + product.name + " Decompressing", true);
                     TimedCallbackHelper.Instance.SetCallback(0.5f, () =>
-                        MonoSingleton<fg_async_unzip>.Instance.UnzipProductAsync(product, (byte[])response, (success) =>
+                        fg_async_unzip.Instance.UnzipProductAsync(product, (byte[])response, (success) =>
                         {
                             fg_log.AddMessage("    " + product.name + " Update Complete", true);
                             s_bProductFailureBypass = success;
@@ -728,7 +724,7 @@ namespace ElviLor.Unity.Updater.Control
             product.size,
             product.name);
 
-            MonoSingleton<fg_downloader>.Instance.Download(downloadItem);
+            fg_downloader.Instance.Download(downloadItem);
 
         }
 
@@ -764,7 +760,7 @@ namespace ElviLor.Unity.Updater.Control
                         System.IO.Directory.CreateDirectory(newUpdaterPath);
                     }
 
-                    MonoSingleton<fg_async_unzip>.Instance.UnzipAsync(newUpdaterFile, newUpdaterPath, success =>
+                    fg_async_unzip.Instance.UnzipAsync(newUpdaterFile, newUpdaterPath, success =>
                     {
                         UnityEngine.Debug.Log("Unzip updater callback success: " + success.ToString());
 
@@ -774,7 +770,6 @@ namespace ElviLor.Unity.Updater.Control
                             FileManager.FileDeleteSafe(newUpdaterFile);
 
                             fg_log.AddMessage("Copying new self updater.", true);
-                            DirectoryInfo info = System.IO.Directory.GetParent(AppDomain.CurrentDomain.BaseDirectory);
                             string updaterExe = System.IO.Path.Combine(newUpdaterPath, FG_UPDATER_EXE_NAME);
                             string updaterDest = System.IO.Path.Combine(fg_settings.Instance.appPath, FG_UPDATER_EXE_NAME);
 
@@ -834,7 +829,7 @@ namespace ElviLor.Unity.Updater.Control
                 product.name
             );
 
-            MonoSingleton<fg_downloader>.Instance.Download(downloadItem);
+            fg_downloader.Instance.Download(downloadItem);
         }
 
         private string GetFilePath(fg_product product, fg_file file, bool ignoreUpdater = false)
@@ -1027,8 +1022,6 @@ namespace ElviLor.Unity.Updater.Control
 
                     if (dataPackageJson != null)
                     {
-                        string jsonString = string.Empty;
-
                         try
                         {
                             fg_product_manifest man = JsonUtility.FromJson<fg_product_manifest>(FileManager.GetStringFromStream(dataPackageJson).Trim(new char[] { '\uFEFF', '\u200B' }));
@@ -1446,10 +1439,6 @@ namespace ElviLor.Unity.Updater.Control
             fg_log.AddMessage($"{liveCount} in {fg_settings.Instance.VaultPathLive}");
             total += liveCount;
 
-
-
-
-
             for (int i = 0; i < installedFiles.Count; ++i, ++count)
             {
                 UpdateProgress(count / total);
@@ -1470,7 +1459,7 @@ namespace ElviLor.Unity.Updater.Control
                 yield return null;
             }
 
-            installedDirs.Sort(new System.Comparison<string>((x, y) => x.Length.CompareTo(y.Length)));
+            installedDirs.Sort((x, y) => x.Length.CompareTo(y.Length));
 
             for (int i = 0; i < installedDirs.Count; ++i, ++count)
             {
@@ -1586,10 +1575,8 @@ namespace ElviLor.Unity.Updater.Control
         {
             fg_log.AddMessage("OnApplicationQuit()");
 
-            string updaterExeName = FG_UPDATER_EXE_NAME;
-
             string updaterPath = System.IO.Path.Combine(fg_settings.Instance.appPath, "ElviLorUpdater_NEW");
-            string updaterExe = System.IO.Path.Combine(fg_settings.Instance.appPath, updaterExeName);
+            string updaterExe = System.IO.Path.Combine(fg_settings.Instance.appPath, FG_UPDATER_EXE_NAME);
 
             if (Directory.Exists(updaterPath) && File.Exists(updaterExe))
             {

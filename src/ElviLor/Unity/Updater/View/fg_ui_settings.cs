@@ -79,8 +79,8 @@ namespace ElviLor.Unity.Updater.View
 
         private void Awake()
         {
-            onLicenseKeyValueChanged = new UnityEngine.Events.UnityAction<string>(CheckLicenseKeyValidity);
-            onLicenseKeyEndEdit = new UnityEngine.Events.UnityAction<string>(CheckLicenseKeyValidity);
+            onLicenseKeyValueChanged = CheckLicenseKeyValidity;
+            onLicenseKeyEndEdit = CheckLicenseKeyValidity;
             input_licenseKey.onValueChanged.AddListener(onLicenseKeyValueChanged);            
             input_licenseKey.onEndEdit.AddListener(onLicenseKeyEndEdit);
         }
@@ -684,8 +684,8 @@ namespace ElviLor.Unity.Updater.View
 
 			//fill in the dropdown UI
 			string address = "https://update.tabletop-vtt.example/patch3/fg_getChannels.php";
-			Dictionary<string, string> dictionary = new Dictionary<string, string>();
-			fg_downloader.Instance.Download(address, dictionary, HandleChannels);
+			Dictionary<string, string> formData = new Dictionary<string, string>();
+			fg_downloader.Instance.Download(address, formData, HandleChannels);
 		}
 
 		private void HandleChannels(object response, bool error)
