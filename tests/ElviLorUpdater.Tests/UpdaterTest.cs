@@ -24,7 +24,7 @@ namespace ElviLorUpdater.Tests
         protected static readonly string ServerData = Path.Combine(Root, "server");
         protected const string User = "sampleuser";
         protected const string Password = "samplepass";
-        protected static readonly string Cookie = Utils.StringToMD5HashHex(User + ":" + Utils.StringToMD5HashHex(Password));
+        protected static readonly string Cookie = CookieFor(User);
 
         private readonly TextWriter console = Console.Out;
         private readonly StringWriter output = new StringWriter();
@@ -67,6 +67,11 @@ namespace ElviLorUpdater.Tests
                     return output.ToString();
                 }
             }
+        }
+
+        protected static string CookieFor(string user)
+        {
+            return Utils.StringToMD5HashHex(user + ":" + Utils.StringToMD5HashHex(Password));
         }
 
         protected static void SaveSettings(string user = User, string cookie = null, string licenseKey = "")

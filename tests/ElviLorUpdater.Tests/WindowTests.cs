@@ -95,7 +95,7 @@ namespace ElviLorUpdater.Tests
             RunUntil(() => !scene.credentials.gameObject.activeSelf);
 
             Assert.Equal(user, scene.settings.input_purchasesLogin.text);
-            Assert.Equal(ElviLor.Unity.Updater.Utils.StringToMD5HashHex(user + ":" + ElviLor.Unity.Updater.Utils.StringToMD5HashHex(Password)), fg_settings.TempSettings.passwordHash);
+            Assert.Equal(CookieFor(user), fg_settings.TempSettings.passwordHash);
         }
 
         [Fact]
